@@ -233,9 +233,9 @@ namespace BraroRia.MessageManager
 			else
 			{
 				this.SuspendLayout();
+				this.txtDetails.Visible = true;
 				this.Size = new Size(this.Width, DisplayException.TextHeight2);
 				this.IsDetails = true;
-				this.txtDetails.Visible = true;
 				this.ResumeLayout();
 			}
 		}

@@ -87,5 +87,46 @@ namespace BraroRia.MessageManager.Tests
 			}
 			Assert.Equal("Unhandled", error);
 		}
+		[Fact]
+		public void DetailsShowsAndHidesThePane()
+		{
+			Exception ex = Thrown(new Exception("Connection lost", new InvalidOperationException("Socket closed")));
+			TextBox pane = null;
+			int bottomMargin = 0, shownHeight = 0, hiddenHeight = 0;
+			bool shown = false, hidden = true;
+			WhenOpen(IsDialog, f =>
+			{
+				pane = f.Controls.OfType<TextBox>().Single();
+				f.AcceptButton.PerformClick();
+				shown = pane.Visible;
+				shownHeight = f.Height;
+				bottomMargin = f.ClientSize.Height - pane.Bottom;
+				f.AcceptButton.PerformClick();
+				hidden = !pane.Visible;
+				hiddenHeight = f.Height;
+				f.CancelButton.PerformClick();
+			}, () => Manager.ShowException(ex));
+
+			Assert.True(shown);
+			Assert.Equal(370, shownHeight);
+			Assert.True(bottomMargin < 20, "the pane ends " + bottomMargin + " pixels above the bottom");
+			Assert.Contains("Connection lost", pane.Text);
+			Assert.Contains("Socket closed", pane.Text);
+			Assert.Contains(ex.StackTrace, pane.Text);
+			Assert.True(hidden);
+			Assert.Equal(180, hiddenHeight);
+		}
+
+		[Fact]
+		public void DetailsListTheErrorsOfAnInnerSqlException()
+		{
+			System.Data.SqlClient.SqlException sql = Assert.Throws<System.Data.SqlClient.SqlException>(() => new System.Data.SqlClient.SqlConnection("Data Source=127.0.0.1,1;Connect Timeout=1").Open());
+			string details = null;
+			WhenOpen(IsDialog, f => { details = f.Controls.OfType<TextBox>().Single().Text; f.CancelButton.PerformClick(); }, () => Manager.ShowException(new Exception("Query failed", sql)));
+
+			Assert.Contains("-----Errors returned by SQL Server-----", details);
+			foreach (System.Data.SqlClient.SqlError error in sql.Errors)
+				Assert.Contains("Error: " + error + System.Environment.NewLine, details);
+		}
 	}
 }
