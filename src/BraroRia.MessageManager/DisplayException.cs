@@ -42,6 +42,7 @@ namespace BraroRia.MessageManager
 		public DisplayException(string errMessage)
 		{
 			InitializeComponent();
+			this.myException = new Exception(errMessage);
 		}
 
 		private void FormatExceptionDetails()

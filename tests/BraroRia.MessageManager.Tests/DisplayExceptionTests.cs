@@ -128,5 +128,19 @@ namespace BraroRia.MessageManager.Tests
 			foreach (System.Data.SqlClient.SqlError error in sql.Errors)
 				Assert.Contains("Error: " + error + System.Environment.NewLine, details);
 		}
+		[Fact]
+		public void DialogOpenedWithAStringShowsTheMessage()
+		{
+			string error = null, details = null;
+			WhenOpen(IsDialog, f =>
+			{
+				error = f.Controls.OfType<RichTextBox>().Single().Text;
+				details = f.Controls.OfType<TextBox>().Single().Text;
+				f.CancelButton.PerformClick();
+			}, () => new DisplayException("Connection lost").ShowDialog());
+
+			Assert.Equal("Connection lost", error);
+			Assert.Contains("Connection lost", details);
+		}
 	}
 }
