@@ -250,6 +250,7 @@ namespace BraroRia.MessageManager
 		{
 			System.Web.Mail.MailMessage myMail = new System.Web.Mail.MailMessage();
 			myMail.To = "support@helpdesk.example";
+			myMail.From = "support@helpdesk.example";
 			myMail.Subject = this.ApplicationName + " error report: " + System.DateTime.Now;
 			myMail.Body = this.txtDetails.Text;
 			if (MessageBox.Show("Would you like to report this error to support@helpdesk.example ?", "Send mail", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)

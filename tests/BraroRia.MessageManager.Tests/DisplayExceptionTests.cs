@@ -142,5 +142,59 @@ namespace BraroRia.MessageManager.Tests
 			Assert.Equal("Connection lost", error);
 			Assert.Contains("Connection lost", details);
 		}
+		[Fact]
+		public void EmailSendsTheDetailsToSupportOnlyWhenTheUserSaysYes()
+		{
+			System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("/usr/bin/python3", "-u -m aiosmtpd -n -l 127.0.0.1:25");
+			start.UseShellExecute = false;
+			start.RedirectStandardOutput = true;
+			System.Diagnostics.Process server = System.Diagnostics.Process.Start(start);
+			string details = null;
+			try
+			{
+				for (int tries = 0; ; tries++)
+				{
+					try
+					{
+						new System.Net.Sockets.TcpClient("127.0.0.1", 25).Close();
+						break;
+					}
+					catch (System.Net.Sockets.SocketException) when (tries < 50)
+					{
+						System.Threading.Thread.Sleep(100);
+					}
+				}
+				WhenOpen(IsDialog, f =>
+				{
+					details = f.Controls.OfType<TextBox>().Single().Text;
+					Button email = f.Controls.OfType<Button>().Single(b => b.Text == "&Email");
+					WhenOpen(IsMailQuestion, Answer("Yes"), email.PerformClick);
+					WhenOpen(IsMailQuestion, Answer("No"), email.PerformClick);
+					f.CancelButton.PerformClick();
+				}, () => Manager.ShowException(Thrown(new Exception("Connection lost"))));
+			}
+			finally
+			{
+				server.Kill();
+				server.WaitForExit();
+			}
+			string received = server.StandardOutput.ReadToEnd();
+			string[] mails = received.Split(new string[] { "---------- MESSAGE FOLLOWS ----------" }, StringSplitOptions.RemoveEmptyEntries);
+
+			Assert.Single(mails);
+			Assert.Contains("To: <support@helpdesk.example>", mails[0]);
+			Assert.Contains("Subject: Query Panel error report: ", mails[0]);
+			Assert.Contains(details.Trim(), mails[0]);
+		}
+
+		internal static bool IsMailQuestion(Form form)
+		{
+			return form.Text == "Send mail";
+		}
+
+		internal static Action<Form> Answer(string button)
+		{
+			return box => box.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick();
+		}
 	}
 }
