@@ -9,7 +9,7 @@ namespace BraroRia.MessageManager.Tests
 {
 	public class DisplayExceptionTests
 	{
-		// Runs show, which opens a modal form, and hands the first open form that which picks to act.
+		// Calls show, which opens a modal form, and hands that form to act once it is on screen.
 		internal static void WhenOpen(Func<Form, bool> which, Action<Form> act, Action show)
 		{
 			Exception failure = null;
@@ -44,6 +44,16 @@ namespace BraroRia.MessageManager.Tests
 		internal static bool IsDialog(Form form)
 		{
 			return form is DisplayException;
+		}
+
+		internal static bool IsMailQuestion(Form form)
+		{
+			return form.Text == "Send mail";
+		}
+
+		internal static Action<Form> Answer(string button)
+		{
+			return box => box.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick();
 		}
 
 		internal static Exception Thrown(Exception ex)
@@ -87,6 +97,7 @@ namespace BraroRia.MessageManager.Tests
 			}
 			Assert.Equal("Unhandled", error);
 		}
+
 		[Fact]
 		public void DetailsShowsAndHidesThePane()
 		{
@@ -128,6 +139,7 @@ namespace BraroRia.MessageManager.Tests
 			foreach (System.Data.SqlClient.SqlError error in sql.Errors)
 				Assert.Contains("Error: " + error + System.Environment.NewLine, details);
 		}
+
 		[Fact]
 		public void DialogOpenedWithAStringShowsTheMessage()
 		{
@@ -142,6 +154,7 @@ namespace BraroRia.MessageManager.Tests
 			Assert.Equal("Connection lost", error);
 			Assert.Contains("Connection lost", details);
 		}
+
 		[Fact]
 		public void EmailSendsTheDetailsToSupportOnlyWhenTheUserSaysYes()
 		{
@@ -185,16 +198,6 @@ namespace BraroRia.MessageManager.Tests
 			Assert.Contains("To: <support@helpdesk.example>", mails[0]);
 			Assert.Contains("Subject: Query Panel error report: ", mails[0]);
 			Assert.Contains(details.Trim(), mails[0]);
-		}
-
-		internal static bool IsMailQuestion(Form form)
-		{
-			return form.Text == "Send mail";
-		}
-
-		internal static Action<Form> Answer(string button)
-		{
-			return box => box.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick();
 		}
 	}
 }
