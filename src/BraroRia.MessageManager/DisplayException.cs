@@ -128,7 +128,7 @@ namespace BraroRia.MessageManager
 			this.btnOK.Size = new System.Drawing.Size(80, 24);
 			this.btnOK.TabIndex = 1;
 			this.btnOK.Text = "&OK";
-			this.btnOK.Click += new System.EventHandler(this.btnQuit_Click);
+			this.btnOK.Click += new System.EventHandler(this.btnOK_Click);
 			// 
 			// btnDetails
 			// 
@@ -241,7 +241,7 @@ namespace BraroRia.MessageManager
 			}
 		}
 
-		private void btnQuit_Click(object sender, System.EventArgs e)
+		private void btnOK_Click(object sender, System.EventArgs e)
 		{
 			this.Close();
 		}
